@@ -1,0 +1,36 @@
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Hosting;
+using TorteRex;
+using System.Threading.Tasks;
+/// <summary>
+/// Hosts the service under the Windows service lifetime; the log writer loops start during service
+/// configuration, before the host runs.
+/// </summary>
+internal class Program
+{
+    private static void ConfigureWindowsService(Microsoft.Extensions.Hosting.WindowsServiceLifetimeOptions options)
+    {
+        options.ServiceName = "TorteRex"; // Must match your service's name
+    }
+    private static void ConfigureServices(Microsoft.Extensions.Hosting.HostBuilderContext hostContext, Microsoft.Extensions.DependencyInjection.IServiceCollection services)
+    {
+        // Log paths must be set before the writer loops append to them; otherwise the first write
+        // gets a null path.
+        Logger.LoggerFile();
+        Logger.Log("####Application Starting####");
+
+        // Both loops never end since the flag is never cleared, each holding a pool thread for the
+        // life of the process.
+        Task.Run(() => Logger.UpdateLogFile(true));
+        Task.Run(() => Logger.UpdateErrorLogFile(true));
+
+        services.AddHostedService<Worker>();
+    }
+    private static void Main(string[] args)
+    {
+        var host = Microsoft.Extensions.Hosting.WindowsServiceLifetimeHostBuilderExtensions.UseWindowsService(Microsoft.Extensions.Hosting.Host.CreateDefaultBuilder(args), ConfigureWindowsService)
+            .ConfigureServices(ConfigureServices)
+            .Build();
+        Microsoft.Extensions.Hosting.HostingAbstractionsHostExtensions.Run(host);
+    }
+}
