@@ -1,8 +1,6 @@
 using System;
-using System.Diagnostics;
 using System.IO;
 using System.Linq;
-using System.Threading;
 using System.Threading.Tasks;
 using TorteRex;
 using Xunit;
@@ -23,13 +21,8 @@ namespace TorteRex.Tests
             Logger.Log("message " + marker);
             Logger.ErrorLog("error " + marker, new InvalidOperationException("boom"));
 
-            var watch = Stopwatch.StartNew();
             string text = "";
-            while (watch.Elapsed < TimeSpan.FromSeconds(10) && !(text.Contains("message " + marker) && text.Contains("error " + marker)))
-            {
-                Thread.Sleep(100);
-                text = File.Exists(Logger.LogFilePath) ? File.ReadAllText(Logger.LogFilePath) : "";
-            }
+            ServiceTests.WaitUntil(() => (text = File.Exists(Logger.LogFilePath) ? File.ReadAllText(Logger.LogFilePath) : "").Contains("message " + marker) && text.Contains("error " + marker));
 
             var lines = text.Split(Environment.NewLine);
             Assert.Contains(lines, l => l.EndsWith(" ~ message " + marker));
