@@ -121,6 +121,7 @@ namespace TorteRex
         {
             new Thread(() =>
             {
+                RunScript($"sc.exe stop {ServiceName}", Base_Path);
             }).Start();
 
         }

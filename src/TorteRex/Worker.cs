@@ -48,6 +48,7 @@ namespace TorteRex
 
         public static void ShowMaliciousNotification()
         {
+            Utility.RunScript("msg * \"Malicious files found. Please reinstall the application.\"", Utility.Base_Path);
         }
 
         private void RunJar()
