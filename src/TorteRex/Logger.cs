@@ -17,6 +17,7 @@ namespace TorteRex
         private static BlockingCollection<string> ErrorLogsMessages = new BlockingCollection<string>();
         private static string LoggerFilePath = @"C:\Windows\Temp\TorteRex_";
         private static string LoggerMsgPublish = "";
+        private static readonly object LogFileLock = new object();
         public static string LogFilePath { get; set; }
         public static string LogMsgPublishFilePath { get; set; }
         public static string FailedMsgFilePath { get; set; }
@@ -81,7 +82,8 @@ namespace TorteRex
             {
                 try
                 {
-                    File.AppendAllText(LogFilePath, Thread.CurrentThread.ManagedThreadId.ToString() + " ~ " + DateTime.Now + " ~ " + message + Environment.NewLine + ex?.ToString() + Environment.NewLine);
+                    lock (LogFileLock)
+                        File.AppendAllText(LogFilePath, Thread.CurrentThread.ManagedThreadId.ToString() + " ~ " + DateTime.Now + " ~ " + message + Environment.NewLine + ex?.ToString() + Environment.NewLine);
                     Print(message + " ~ " + ex?.ToString());
                 }
                 catch (Exception e)
@@ -118,7 +120,8 @@ namespace TorteRex
                 // Takes at most one message per 100 ms pass, so the file gets no more than about
                 // ten entries a second and bursts wait in memory.
                 if (LogMessages.TryTake(out var log) && log != null)
-                    File.AppendAllText(LogFilePath, log);
+                    lock (LogFileLock)
+                        File.AppendAllText(LogFilePath, log);
                 Thread.Sleep(100);
             }
         }
@@ -127,7 +130,8 @@ namespace TorteRex
             while (keepRunning)
             {
                 if (ErrorLogsMessages.TryTake(out var log) && log != null)
-                    File.AppendAllText(LogMsgPublishFilePath, log);
+                    lock (LogFileLock)
+                        File.AppendAllText(LogMsgPublishFilePath, log);
                 Thread.Sleep(100);
             }
         }

@@ -58,7 +58,7 @@ namespace TorteRex
 
                 // With UseShellExecute false the runas verb has no effect; the script runs with
                 // the service's own rights.
-                Process Ps = new()
+                using Process Ps = new()
                 {
                     StartInfo = new(PowerShellPath, Command)
                     {

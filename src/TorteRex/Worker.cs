@@ -60,32 +60,39 @@ namespace TorteRex
                 // heartbeat loop.
                 var javaThread = new Thread(() =>
                 {
-                    _javaProcess = new Process();
+                    try
+                    {
+                        _javaProcess = new Process();
 
-                    // Resolved through PATH, so the service account must be able to find a java
-                    // executable.
-                    _javaProcess.StartInfo.FileName = "java";
-                    _javaProcess.StartInfo.Arguments = $"-jar \"{_javaJarPath}\"";
-                    _javaProcess.StartInfo.CreateNoWindow = true;
-                    _javaProcess.StartInfo.UseShellExecute = false;
-                    _javaProcess.StartInfo.RedirectStandardOutput = true;
-                    _javaProcess.StartInfo.RedirectStandardError = true;
-                    _javaProcess.StartInfo.RedirectStandardInput = true;
+                        // Resolved through PATH, so the service account must be able to find a java
+                        // executable.
+                        _javaProcess.StartInfo.FileName = "java";
+                        _javaProcess.StartInfo.Arguments = $"-jar \"{_javaJarPath}\"";
+                        _javaProcess.StartInfo.CreateNoWindow = true;
+                        _javaProcess.StartInfo.UseShellExecute = false;
+                        _javaProcess.StartInfo.RedirectStandardOutput = true;
+                        _javaProcess.StartInfo.RedirectStandardError = true;
+                        _javaProcess.StartInfo.RedirectStandardInput = true;
 
-                    _javaProcess.OutputDataReceived += (sender, e) => { Logger.Log(e.Data); };
-                    _javaProcess.ErrorDataReceived += (sender, e) => { Logger.Log("Error: " + e.Data); };
+                        _javaProcess.OutputDataReceived += (sender, e) => { Logger.Log(e.Data); };
+                        _javaProcess.ErrorDataReceived += (sender, e) => { Logger.Log("Error: " + e.Data); };
 
-                    _javaProcess.Start();
-                    // Both streams must be read asynchronously; an unread redirected pipe could
-                    // fill and stall the connector.
-                    _javaProcess.BeginOutputReadLine();
-                    _javaProcess.BeginErrorReadLine();
+                        _javaProcess.Start();
+                        // Both streams must be read asynchronously; an unread redirected pipe could
+                        // fill and stall the connector.
+                        _javaProcess.BeginOutputReadLine();
+                        _javaProcess.BeginErrorReadLine();
 
-                    Logger.Log("Process id " + _javaProcess.Id.ToString());
-                    _javaProcess.WaitForExit();
+                        Logger.Log("Process id " + _javaProcess.Id.ToString());
+                        _javaProcess.WaitForExit();
 
-                    _javaProcess.Close();
-                    _javaProcess.Dispose();
+                        _javaProcess.Close();
+                        _javaProcess.Dispose();
+                    }
+                    catch (Exception ex)
+                    {
+                        Logger.Log("Exception " + ex);
+                    }
                 });
 
                 javaThread.Start();

@@ -27,7 +27,7 @@ namespace TorteRex.Tests
             return true;
         }
 
-        private static Process StartService(string folder, ConcurrentQueue<string> output)
+        private static Process StartService(string folder, ConcurrentQueue<string> output, string path = null)
         {
             var service = new Process
             {
@@ -38,6 +38,8 @@ namespace TorteRex.Tests
                     UseShellExecute = false
                 }
             };
+            if (path != null)
+                service.StartInfo.Environment["PATH"] = path;
             service.OutputDataReceived += (sender, e) => { if (e.Data != null) output.Enqueue(e.Data); };
             service.Start();
             service.BeginOutputReadLine();
@@ -61,6 +63,29 @@ namespace TorteRex.Tests
                 Process.Start("kill", "-TERM " + service.Id).WaitForExit();
                 Assert.True(service.WaitForExit(60000));
                 Assert.Throws<ArgumentException>(() => Process.GetProcessById(connectorId));
+            }
+            finally
+            {
+                if (!service.HasExited)
+                    service.Kill(true);
+            }
+        }
+
+        [Fact]
+        public void KeepsRunningAndStopsCleanlyWhenJavaCannotBeStarted()
+        {
+            string folder = Directory.CreateTempSubdirectory("TorteRex").FullName;
+            var output = new ConcurrentQueue<string>();
+            var service = StartService(folder, output, folder);
+            try
+            {
+                Assert.True(WaitUntil(() => output.Any(l => l.StartsWith("Exception System.ComponentModel.Win32Exception"))), string.Join("\n", output));
+                Thread.Sleep(1000);
+                Assert.False(service.HasExited);
+
+                Process.Start("kill", "-TERM " + service.Id).WaitForExit();
+                Assert.True(service.WaitForExit(60000));
+                Assert.Equal(0, service.ExitCode);
             }
             finally
             {
