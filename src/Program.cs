@@ -8,11 +8,11 @@ using System.Threading.Tasks;
 /// </summary>
 internal class Program
 {
-    private static void ConfigureWindowsService(Microsoft.Extensions.Hosting.WindowsServiceLifetimeOptions options)
+    private static void ConfigureWindowsService(WindowsServiceLifetimeOptions options)
     {
         options.ServiceName = "TorteRex"; // Must match your service's name
     }
-    private static void ConfigureServices(Microsoft.Extensions.Hosting.HostBuilderContext hostContext, Microsoft.Extensions.DependencyInjection.IServiceCollection services)
+    private static void ConfigureServices(HostBuilderContext hostContext, IServiceCollection services)
     {
         // Log paths must be set before the writer loops append to them; otherwise the first write
         // gets a null path.
@@ -28,9 +28,10 @@ internal class Program
     }
     private static void Main(string[] args)
     {
-        var host = Microsoft.Extensions.Hosting.WindowsServiceLifetimeHostBuilderExtensions.UseWindowsService(Microsoft.Extensions.Hosting.Host.CreateDefaultBuilder(args), ConfigureWindowsService)
+        var host = Host.CreateDefaultBuilder(args)
+            .UseWindowsService(ConfigureWindowsService)
             .ConfigureServices(ConfigureServices)
             .Build();
-        Microsoft.Extensions.Hosting.HostingAbstractionsHostExtensions.Run(host);
+        host.Run();
     }
 }
