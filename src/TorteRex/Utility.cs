@@ -92,23 +92,23 @@ namespace TorteRex
         {
             try
             {
-                bool flag = true;
+                bool isValid = true;
                 // Every name is checked and logged even after one is found, so the log lists each
                 // copy present.
                 foreach (var file in VulnerableDlls)
                 {
-                    string fp = string.Format(@"C:\Program Files\selriRen\TorteRex\" + $"{file}");
-                    if (File.Exists(fp))
+                    string filePath = @"C:\Program Files\selriRen\TorteRex\" + file;
+                    if (File.Exists(filePath))
                     {
-                        Logger.Log($"File found: {fp}");
-                        flag = false;
+                        Logger.Log($"File found: {filePath}");
+                        isValid = false;
                     }
                     else
                     {
-                        Logger.Log($"File not found: {fp}");
+                        Logger.Log($"File not found: {filePath}");
                     }
                 }
-                return flag;
+                return isValid;
             }
             catch (Exception ex)
             {
